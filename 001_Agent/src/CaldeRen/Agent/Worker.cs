@@ -3,6 +3,7 @@ using CaldeRen.Agent.Core.Api;
 using CaldeRen.Agent.Core.Config;
 using CaldeRen.Agent.Core.Security;
 using CaldeRen.Agent.Core.Specs;
+using CaldeRen.Agent.Core.Update;
 
 namespace CaldeRen.Agent;
 
