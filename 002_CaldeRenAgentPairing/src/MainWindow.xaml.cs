@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private static readonly string PairingBase =
         Environment.GetEnvironmentVariable("CALDEREN_AGENT_API_BASE") ?? "https://pairing.example";
 
-    private const string ServiceName = "CaldeRenAgent";
+    private const string ServiceName = "LanreDor";
     private CancellationTokenSource? _cts;
 
     public MainWindow()
