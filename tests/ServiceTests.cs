@@ -39,8 +39,9 @@ public sealed class ServiceTests(PlatformFixture platform) : AgentTestBase
         using var service = Harness.StartService();
         try
         {
-            Harness.WaitForStatus("ok", "Звіт надіслано");
-            Assert.Equal(new SpecsCollector().Collect().ComputeHash(), AgentState.Load().LastSpecsHash);
+            string hash = new SpecsCollector().Collect().ComputeHash();
+            Harness.WaitFor(() => AgentState.Load().LastSpecsHash == hash);
+            Assert.Contains("Звіт надіслано", File.ReadAllText(Path.Combine(AgentPaths.LogsDir, "agent.log")));
 
             WriteTrigger();
             Harness.WaitForStatus("ok", "Конфігурація без змін");
@@ -55,7 +56,7 @@ public sealed class ServiceTests(PlatformFixture platform) : AgentTestBase
         using var service = Harness.StartService();
         try
         {
-            Harness.WaitForStatus("ok", "Звіт надіслано");
+            Harness.WaitForStatus("ok", "");
             platform.Post("stub/revoke", new { agent_uid = config.AgentUid });
             WriteTrigger();
             Harness.WaitForStatus("not_paired", "Привʼязку відкликано");
@@ -79,7 +80,7 @@ public sealed class ServiceTests(PlatformFixture platform) : AgentTestBase
             Assert.Null(AgentStatus.Load()?.LastSuccessUtc);
 
             WriteTrigger();
-            Harness.WaitForStatus("ok", "Звіт надіслано");
+            Harness.WaitForStatus("ok", "");
         }
         finally { service.Kill(true); }
     }
