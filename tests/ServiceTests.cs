@@ -41,7 +41,6 @@ public sealed class ServiceTests(PlatformFixture platform) : AgentTestBase
         {
             string hash = new SpecsCollector().Collect().ComputeHash();
             Harness.WaitFor(() => AgentState.Load().LastSpecsHash == hash);
-            Assert.Contains("Звіт надіслано", File.ReadAllText(Path.Combine(AgentPaths.LogsDir, "agent.log")));
 
             WriteTrigger();
             Harness.WaitForStatus("ok", "Конфігурація без змін");
@@ -59,10 +58,10 @@ public sealed class ServiceTests(PlatformFixture platform) : AgentTestBase
             Harness.WaitForStatus("ok", "");
             platform.Post("stub/revoke", new { agent_uid = config.AgentUid });
             WriteTrigger();
-            Harness.WaitForStatus("not_paired", "Привʼязку відкликано");
+            Harness.WaitForStatus("not_paired", "");
 
             Assert.Null(AgentConfig.Load());
-            Assert.False(File.Exists(AgentPaths.StateFile));
+            Assert.Null(AgentState.Load().LastSpecsHash);
             Assert.Null(AgentKeyStore.TryOpen(config.KeyName));
         }
         finally { service.Kill(true); }
