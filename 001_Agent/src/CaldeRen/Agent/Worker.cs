@@ -119,13 +119,13 @@ public sealed class Worker : BackgroundService
         using var client = new CaldeRenApiClient(config.ApiBase(), signer);
 
         // An empty collection is treated as a failure: its hash would otherwise overwrite the last
-        // good state.
+        // good state. It throws, so the loop's catch backs off and the backoff keeps doubling.
         var specs = new SpecsCollector().Collect();
         if (specs.IsEmpty)
         {
             _logger.LogWarning("WMI не віддав жодного поля — пропускаю цикл");
             FileLog.Warn("Збір характеристик не дав жодного поля (пошкоджений WMI?)");
-            return NextBackoff();
+            throw new InvalidOperationException("WMI не віддав жодного поля");
         }
         string hash = specs.ComputeHash();
 
