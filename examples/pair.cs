@@ -49,7 +49,7 @@ new AgentConfig
     ApiBaseOverride = apiBase,
 }.Save();
 AgentState.Delete();
-new AgentStatus { State = "not_paired", Detail = $"Звʼязано з «{result.Subdomain}» — чекаємо перший звіт служби", Subdomain = result.Subdomain }.Save();
+new AgentStatus { State = "ok", Detail = $"Звʼязано з «{result.Subdomain}» — чекаємо перший звіт служби", Subdomain = result.Subdomain }.Save();
 Directory.CreateDirectory(AgentPaths.IpcDir);
 File.WriteAllText(AgentPaths.ReportTriggerFile, DateTimeOffset.UtcNow.ToString("O"));
 Console.WriteLine($"Paired with «{result.Subdomain}», agent {result.AgentUid}");

@@ -123,9 +123,8 @@ public partial class MainWindow : Window
             // Одразу показуємо трею стан, доки служба не надішле перший звіт.
             new AgentStatus
             {
-                // "not_paired" stays on display until the service sends its first report, which
-                // replaces it.
-                State = "not_paired",
+                // "ok" shows the machine as paired until the service's first report replaces it.
+                State = "ok",
                 Detail = $"Звʼязано з «{result.Subdomain}» — чекаємо перший звіт служби",
                 Subdomain = result.Subdomain,
             }.Save();

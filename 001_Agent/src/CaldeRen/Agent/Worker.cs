@@ -50,7 +50,8 @@ public sealed class Worker : BackgroundService
         StartTriggerWatcher();
         // The initial status gives the tray something to show before the first cycle, which can
         // come up to about 11 minutes after start.
-        PublishStatus("not_paired", "Служба запущена, чекаю на привʼязку або перший цикл");
+        PublishStatus(AgentConfig.Load() is { IsPaired: true } ? "ok" : "not_paired",
+            "Служба запущена, чекаю на привʼязку або перший цикл");
         TrayLauncher.EnsureTrayRunning(_logger);
 
         // 60 s plus 0–10 min of jitter by default spreads many machines starting at once across
