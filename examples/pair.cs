@@ -1,4 +1,4 @@
-#:project ../001_Agent/Core/CaldeRen.Agent.Core.csproj
+#:project ../src/CaldeRen.Agent.Core/CaldeRen.Agent.Core.csproj
 #:property PublishAot=false
 // The pairing window's steps (MainWindow.StartPairingAsync) through Core, for a run away from Windows,
 // where WPF is not there: key, specs, pair start, the code to approve, polling, then config, status and
