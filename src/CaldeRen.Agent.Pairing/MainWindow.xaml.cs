@@ -14,8 +14,8 @@ namespace CaldeRen.Agent.Pairing;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Read once per process. Line 126 saves it as ApiBaseOverride only when the variable is set,
-    /// so the service uses the same base.
+    /// Read once per process. The config saved after pairing takes it as ApiBaseOverride only when
+    /// the variable is set, so the service uses the same base.
     /// </summary>
     private static readonly string PairingBase =
         Environment.GetEnvironmentVariable("CALDEREN_AGENT_API_BASE") ?? "https://pairing.example";
