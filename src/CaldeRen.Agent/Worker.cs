@@ -31,7 +31,7 @@ public sealed class Worker : BackgroundService
     private readonly ILogger<Worker> _logger;
     private FileSystemWatcher? _triggerWatcher;
     private TimeSpan _reportInterval = TimeSpan.FromHours(12);
-    private TimeSpan _backoff = TimeSpan.FromMinutes(5);
+    private TimeSpan _backoff = MinBackoff;
     private TimeSpan _clockOffset = TimeSpan.Zero;
     /// <summary>
     /// This is replaced after each wake, because a completed TaskCompletionSource cannot be reset;
