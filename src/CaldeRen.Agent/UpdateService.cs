@@ -75,7 +75,7 @@ public static class UpdateService
             return false;
         }
 
-        logger.LogInformation("Доступне оновлення {Version} — завантажую", manifest!.Version);
+        logger.LogInformation("Доступне оновлення {Version} — завантажую", manifest.Version);
         FileLog.Info($"Доступне оновлення {manifest.Version} — завантажую MSI");
 
         Directory.CreateDirectory(AgentPaths.UpdatesDir);
@@ -85,12 +85,12 @@ public static class UpdateService
         {
             // The file is closed before hashing, so VerifySha256 reads the complete download.
             await using (var dest = File.Create(msiPath))
-            await using (var src = await http.GetStreamAsync(manifest!.Url, ct))
+            await using (var src = await http.GetStreamAsync(manifest.Url, ct))
                 await src.CopyToAsync(dest, ct);
 
             // No MSI runs unless its SHA-256 matches the manifest, and a mismatching file is
             // deleted.
-            if (!UpdateChecker.VerifySha256(msiPath, manifest!.Sha256))
+            if (!UpdateChecker.VerifySha256(msiPath, manifest.Sha256))
             {
                 File.Delete(msiPath);
                 logger.LogError("SHA-256 оновлення {Version} не зійшовся — відкинуто", manifest.Version);
@@ -100,7 +100,7 @@ public static class UpdateService
         }
         catch (Exception ex)
         {
-            logger.LogWarning(ex, "Не вдалося завантажити оновлення {Version}", manifest!.Version);
+            logger.LogWarning(ex, "Не вдалося завантажити оновлення {Version}", manifest.Version);
             // A partial download is removed; a failure to delete it is ignored, because the next
             // attempt overwrites the same path.
             try { File.Delete(msiPath); } catch { }
@@ -112,7 +112,7 @@ public static class UpdateService
         new AgentStatus
         {
             State = "ok",
-            Detail = $"Встановлюється оновлення {manifest!.Version}…",
+            Detail = $"Встановлюється оновлення {manifest.Version}…",
             Subdomain = AgentConfig.Load()?.Subdomain,
             LastSuccessUtc = AgentStatus.Load()?.LastSuccessUtc,
         }.Save();
@@ -142,7 +142,7 @@ public static class UpdateService
             Arguments = $"/i \"{msiPath}\" /qn /norestart /l*v \"{msiLog}\"",
             UseShellExecute = false,
         });
-        logger.LogInformation("msiexec запущено для {Version} — інсталятор перезапустить службу", manifest!.Version);
+        logger.LogInformation("msiexec запущено для {Version} — інсталятор перезапустить службу", manifest.Version);
         FileLog.Info($"msiexec запущено для {manifest.Version} — службу буде перезапущено інсталятором");
         return true;
     }
@@ -161,11 +161,11 @@ public static class UpdateService
         {
             try
             {
-using var rk = Registry.LocalMachine.OpenSubKey(root);
+                using var rk = Registry.LocalMachine.OpenSubKey(root);
                 if (rk is null) continue;
                 foreach (string name in rk.GetSubKeyNames())
                 {
-using var sub = rk.OpenSubKey(name);
+                    using var sub = rk.OpenSubKey(name);
                     // Matching is by DisplayName, and the first entry with a parseable
                     // DisplayVersion wins.
                     if (sub?.GetValue("DisplayName") as string != "CaldeRen Agent") continue;
